@@ -1440,6 +1440,15 @@ namespace LordeTec
 
             // Top bar via mGraphics HUD coords
             try { GameScr.resetTranslate(g); } catch { }
+            // Mod button right after the game's left panel; a tap opens the mod hub. Drawn whether or
+            // not the bar is collapsed.
+            int modBtnX = GetModBtnX();
+            if (imgModFuc50 != null) DrawImg(g, imgModFuc50, modBtnX, 4, 26, 26);
+            else
+            {
+                DrawPill(g, modBtnX, 7, 26, 18, 0x1E2A45, 0xE6B84C);
+                mFont.tahoma_7b_white.drawString(g, "MOD", modBtnX + 13, 10, mFont.CENTER);
+            }
             // Drawn before the modals so an open modal covers it. Only the first set modal flag in
             // the chain below is painted.
             PaintTopBar(g);
@@ -3815,6 +3824,15 @@ namespace LordeTec
                 }
 
                 GameCanvas.clearAllPointerEvent();
+                return true;
+            }
+
+            // Mod button, as drawn in Paint: opens the mod hub.
+            if (GameCanvas.isPointerHoldIn(GetModBtnX(), 4, 26, 26))
+            {
+                GameCanvas.clearAllPointerEvent();
+                CloseAllModals();
+                showModHub = true;
                 return true;
             }
 
