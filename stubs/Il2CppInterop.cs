@@ -46,6 +46,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppStringArray : Il2CppArrayBase<string>
     {
         public Il2CppStringArray(string[] items) : base(items) { }
-        public static implicit operator Il2CppStringArray(string[] items) => new Il2CppStringArray(items);
     }
 }

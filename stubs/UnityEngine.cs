@@ -76,7 +76,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
         HideAndDontSave = 1,
         DontUnloadUnusedAsset = 2
     }
@@ -116,7 +115,7 @@ namespace UnityEngine
         }
     }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill }
 
     public static class GUI
     {
