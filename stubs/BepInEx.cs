@@ -11,15 +11,11 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID;
         public string Name;
-        public string Version;
 
         public BepInPlugin(string guid, string name, string version)
         {
-            GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 

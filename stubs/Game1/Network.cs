@@ -127,7 +127,7 @@ namespace Game1
 
         public myReader reader() { return dataReader; }
         public myWriter writer() { return dataWriter; }
-        public byte[] getData() { return dataWriter.stream.ToArray(); }
+        internal byte[] getData() { return dataWriter.stream.ToArray(); }
         public void cleanup() { }
     }
 
