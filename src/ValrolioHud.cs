@@ -2800,6 +2800,11 @@ namespace LordeTec
         /// texture.
         /// </summary>
         private static byte[] donatePendingQrBytes = null;
+        /// <summary>
+        /// Success notice waiting for the main thread, where PaintDonateModal posts it to the game's
+        /// info line.
+        /// </summary>
+        private static string donatePendingInfo = null;
         private static Image donateQrImg = null;
         /// <summary>
         /// "amount|code" of the last QR delivered. A different pair makes the next info reply fetch
@@ -2935,7 +2940,7 @@ namespace LordeTec
                             {
                                 donateSuccessFlash = true;
                                 donateStatusText = "NẠP THÀNH CÔNG +" + creditedAmount.ToString("N0") + " VNĐ!";
-                                try { GameScr.info1?.addInfo("AUTO BANK: Nạp thành công +" + creditedAmount.ToString("N0") + " VNĐ!", 0); } catch { }
+                                lock (donateLock) donatePendingInfo = "AUTO BANK: Nạp thành công +" + creditedAmount.ToString("N0") + " VNĐ!";
                                 // A success forces a new QR even for the same amount and code.
                                 forceReloadQr = true; // Reload next QR automatically
                             }
@@ -3028,13 +3033,15 @@ namespace LordeTec
         }
 
         /// <summary>
-        /// Besides drawing, this turns pending QR bytes into a texture and starts a poll every 5 s.
+        /// Besides drawing, this turns pending QR bytes into a texture, posts a pending success
+        /// notice and starts a poll every 5 s.
         /// Polling therefore runs only while this modal is painted.
         /// </summary>
         private static void PaintDonateModal(mGraphics g)
         {
-            // 1. Drain QR bytes & convert to Unity texture on main thread
+            // 1. Drain QR bytes & convert to Unity texture on main thread, post the notice there too
             byte[] qrBytes = null;
+            string info = null;
             // Bytes are taken and the field cleared under the lock, so each download is decoded
             // once.
             lock (donateLock)
@@ -3044,6 +3051,12 @@ namespace LordeTec
                     qrBytes = donatePendingQrBytes;
                     donatePendingQrBytes = null;
                 }
+                info = donatePendingInfo;
+                donatePendingInfo = null;
+            }
+            if (info != null)
+            {
+                try { GameScr.info1?.addInfo(info, 0); } catch { }
             }
             if (qrBytes != null)
             {

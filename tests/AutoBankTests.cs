@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using AutoBank;
@@ -37,7 +38,10 @@ namespace LordeTec.Tests
 
                 bank.Credit(code, 50000, "TX1");
                 Tap(Text(WaitFor(f => Has(f, "Kiểm Tra Ngay")), "Kiểm Tra Ngay"));
-                WaitFor(f => Has(f, "NẠP THÀNH CÔNG +" + 50000.ToString("N0") + " VNĐ!"));
+                WaitFor(f => Has(f, "NẠP THÀNH CÔNG +" + 50000.ToString("N0") + " VNĐ!") && LastNotice != null);
+                // The notice reaches the game's info line on the thread that paints, not the poll's.
+                Assert.Equal("AUTO BANK: Nạp thành công +" + 50000.ToString("N0") + " VNĐ!", LastNotice);
+                Assert.Equal(Environment.CurrentManagedThreadId, GameScr.info1.noticeThreads.Last());
                 Tap(2, 400);
                 Assert.False(ValrolioHud.IsAnyModalOpen());
             }

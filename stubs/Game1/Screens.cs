@@ -151,13 +151,14 @@ namespace Game1
     }
 
     /// <summary>
-    /// The game's info line; it keeps each notice.
+    /// The game's info line; it keeps each notice and the thread that posted it.
     /// </summary>
     public class Info
     {
         public readonly List<string> notices = new List<string>();
+        public readonly List<int> noticeThreads = new List<int>();
 
-        public void addInfo(string text, int type) { notices.Add(text); }
+        public void addInfo(string text, int type) { notices.Add(text); noticeThreads.Add(System.Environment.CurrentManagedThreadId); }
     }
 
     public class GameScr
