@@ -22,12 +22,12 @@ namespace LordeTec
         /// When true the bar shrinks to one expand arrow. GetTopBarLeftX reads it too, so
         /// collapsing also frees room for the in-game logo.
         /// </summary>
-        private static bool topBarCollapsed = false;  // v8.7
+        private static bool topBarCollapsed = false;
         /// <summary>
         /// Tab 1 is wider than tab 0 (184 px against 132 px from the right edge), so switching tabs
         /// moves the logo's clamp range.
         /// </summary>
-        private static int activeTopTab = 0;          // v8.8.1: 0 = quick actions tab, 1 = functions tab
+        private static int activeTopTab = 0;          // 0 = quick actions tab, 1 = functions tab
         /// <summary>
         /// Base address for the Auto Bank info and QR requests.
         /// </summary>
@@ -36,7 +36,7 @@ namespace LordeTec
         public static bool showMilestoneBoard = false;
         public static bool showTreasureWheel = false;
 
-        // v8.3: Valrolio menu modals + Android asset-based skin bridge
+        // Valrolio menu modals + Android asset-based skin bridge
         public static bool showDonateModal = false;
         public static bool showZoneModal = false;
         public static bool showModHub = false;
@@ -58,7 +58,7 @@ namespace LordeTec
         /// </summary>
         private static int zonePage = 0;
 
-        // In-Game Item Info Popup stats (v8.2)
+        // In-Game Item Info Popup stats
         private static bool showItemPreview = false;
         /// <summary>
         /// -1 means no item. OpenItemPreview and PaintItemPreviewPopup both ignore negative ids.
@@ -78,7 +78,7 @@ namespace LordeTec
         /// </summary>
         private static Dictionary<short, short> iconToItemIdCache = null;
 
-        // v8.5.3: polished Valrolio app top-bar logo (smaller HUD + full logo on GameScr menu)
+        // Polished Valrolio app top-bar logo (smaller HUD + full logo on GameScr menu)
         private static bool isInGameContext = false;
         /// <summary>
         /// Makes the start-up resize run once even if the hook fires again. It is set before the
@@ -441,7 +441,7 @@ namespace LordeTec
             int rx = GetTopBarRight();
             if (topBarCollapsed) return rx - 14;
 
-            // v8.8.1: Expand to left on demand for Functions button
+            // Expand to left on demand for Functions button
             if (activeTopTab == 0)
             {
                 return rx - 132;
@@ -538,7 +538,7 @@ namespace LordeTec
             }
         }
 
-        // v8.3: Valrolio zone modal indexed by the map's actual zone IDs
+        // Valrolio zone modal indexed by the map's actual zone IDs
         // (GameScr.zones[index] -> requestChangeZone(zoneId, -1)); zones need not be 0..N-1.
         public static void OpenCustomZoneModal()
         {
@@ -699,7 +699,7 @@ namespace LordeTec
             catch { }
         }
 
-        // --- Modal lifecycle helpers for v8.3 valrolio multi-layer menu tabs ---
+        // --- Modal lifecycle helpers for valrolio multi-layer menu tabs ---
         public static bool IsAnyModalOpen()
         {
             // The item preview is not counted here; it only paints over the board or the wheel,
@@ -773,7 +773,7 @@ namespace LordeTec
         public static bool isAutoDodgeBoss = false;
         public static bool isAutoDoBoss = false;
         public static bool isVuotDiaHinh = false;
-        public static bool isDisableBagEffect = false; // v8.3 Tắt hiệu ứng túi đồ khi opening
+        public static bool isDisableBagEffect = false; // Tắt hiệu ứng túi đồ khi opening
         public static float gameSpeed = 1.0f;
         public static int targetFps = 60;
 
@@ -2011,7 +2011,7 @@ namespace LordeTec
             showItemPreview = true;
         }
 
-        // v8.5: Option text via ItemOption.getOptionString(), falling back to the
+        // Option text via ItemOption.getOptionString(), falling back to the
         // option templates. Never throws back into painting/input.
         private static string FormatItemOption(int optId, int param)
         {
@@ -2278,7 +2278,7 @@ namespace LordeTec
             out int cols, out int rows, out int cellW, out int cellH, out int gapX, out int gapY,
             out int gridX, out int gridY)
         {
-            // v8.5.1: enlarged modal for high-resolution monitors, perfect grid alignments, all items normal font
+            // Enlarged modal for high-resolution monitors, perfect grid alignments, all items normal font
             w = Math.Min(GameCanvas.w - 16, 316);
             h = Math.Min(GameCanvas.h - 18, 206);
             x = (GameCanvas.w - w) / 2;
@@ -2390,7 +2390,7 @@ namespace LordeTec
             mFont.tahoma_7b_white.drawString(g, "Sau >", x + w - 36, nav + 3, mFont.CENTER);
         }
 
-        // v8.3 Valrolio Gold/Dark Shiny Modals
+        // Valrolio Gold/Dark Shiny Modals
         private static void GetPhucLoiLayout(
             out int x, out int y, out int w, out int h,
             out int innerX, out int innerW,
@@ -2851,7 +2851,7 @@ namespace LordeTec
             }
             catch { }
 
-            // v8.7.1: donations are identified by the account username
+            // Donations are identified by the account username
             string accName = "";
             try
             {
@@ -3135,7 +3135,7 @@ namespace LordeTec
                     mFont.tahoma_7b_white.drawString(g, donateAmountLabels[i], tx + tabW / 2, tabY + 3, mFont.CENTER);
             }
 
-            // 4. QR Code Placeholder (v8.9: moved down y+53 to create 28px gap below top tab row, avoid clipping top buttons)
+            // 4. QR Code Placeholder (moved down y+53 to create 28px gap below top tab row, avoid clipping top buttons)
             int qrSize = Math.Min(116, h - 86);
             int qrX = x + 14;
             int qrY = y + 53;
@@ -3223,7 +3223,7 @@ namespace LordeTec
             // Yield touch input to the native panel when it is open
             if (GameCanvas.panel != null && GameCanvas.panel.isShow) return false;
 
-            // v8.4.4: Escape closes every modal.
+            // Escape closes every modal.
             try
             {
                 // Escape is checked before the release test, so it closes modals without a tap.
@@ -3853,7 +3853,7 @@ namespace LordeTec
             int barRight = GetTopBarRight();
             int barY = 4;
 
-            // v8.7: Collapsible + Tab System
+            // Collapsible + Tab System
             if (topBarCollapsed)
             {
                 // Collapsed arrow hit area (expand back to tab layout)
