@@ -653,7 +653,7 @@ namespace LordeTec
                 if (avail >= 4)
                 {
                     int val = __instance.readInt();
-                    __result = (double)val;
+                    __result = val;
                     // loggedDamageFix is shared by the three reader patches, so only the first fix
                     // from any of them is logged.
                     if (!loggedDamageFix && IsPureInt32AttackCmd(_currentMsgCmd)) {
@@ -682,7 +682,7 @@ namespace LordeTec
                 if (__instance.available() >= 4)
                 {
                     int val = __instance.readInt();
-                    __result = (long)val;
+                    __result = val;
                     if (!loggedDamageFix) {
                         loggedDamageFix = true;
                         Plugin.Logger?.LogInfo($"[LordeTec] readLong fixed for cmd={_currentMsgCmd}: val={val}");
@@ -705,7 +705,7 @@ namespace LordeTec
                 if (__instance.available() >= 4)
                 {
                     int val = __instance.readInt();
-                    __result = (double)val;
+                    __result = val;
                     if (!loggedDamageFix) {
                         loggedDamageFix = true;
                         Plugin.Logger?.LogInfo($"[LordeTec] readDouble fixed for cmd={_currentMsgCmd}: val={val}");

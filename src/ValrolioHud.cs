@@ -1822,10 +1822,10 @@ namespace LordeTec
                     Item icon = (source != null && index < totalItems) ? source[index] : null;
                     if (icon != null && icon.template != null)
                     {
-                        SmallImage.drawSmallImage(g, (int)icon.template.iconID, sx + slotSize / 2, sy + slotSize / 2, 0, mGraphics.VCENTER | mGraphics.HCENTER);
+                        SmallImage.drawSmallImage(g, icon.template.iconID, sx + slotSize / 2, sy + slotSize / 2, 0, mGraphics.VCENTER | mGraphics.HCENTER);
                         if (icon.quantity > 1)
                         {
-                            mFont.tahoma_7_yellow.drawString(g, icon.quantity.ToString() + "", sx + slotSize - 2, sy + slotSize - 11, mFont.RIGHT);
+                            mFont.tahoma_7_yellow.drawString(g, icon.quantity.ToString(), sx + slotSize - 2, sy + slotSize - 11, mFont.RIGHT);
                         }
                     }
                 }
@@ -2183,7 +2183,7 @@ namespace LordeTec
             DrawPill(g, iconX, iconY, iconSize, iconSize, 0x1E2D47, 0xE6B84C);
             if (t != null)
             {
-                try { SmallImage.drawSmallImage(g, (int)t.iconID, iconX + iconSize / 2, iconY + iconSize / 2, 0, mGraphics.VCENTER | mGraphics.HCENTER); } catch { }
+                try { SmallImage.drawSmallImage(g, t.iconID, iconX + iconSize / 2, iconY + iconSize / 2, 0, mGraphics.VCENTER | mGraphics.HCENTER); } catch { }
             }
 
             int tx = iconX + iconSize + 6;
@@ -2563,7 +2563,7 @@ namespace LordeTec
                     ItemTemplate template = ItemTemplates.get(reward.itemId);
                     if (template != null)
                     {
-                        SmallImage.drawSmallImage(g, (int)template.iconID, packX + itemSize / 2, packY + itemSize / 2, 0, mGraphics.VCENTER | mGraphics.HCENTER);
+                        SmallImage.drawSmallImage(g, template.iconID, packX + itemSize / 2, packY + itemSize / 2, 0, mGraphics.VCENTER | mGraphics.HCENTER);
                     }
                     mFont.tahoma_7b_yellow.drawString(g, qty, packX + itemSize + 2, rowTop + (rowH - 10) / 2, mFont.LEFT);
 
@@ -2681,7 +2681,7 @@ namespace LordeTec
                 if (imgBgItem != null) DrawImg(g, imgBgItem, rx + 1, ry + 1, iconLimit - 2, iconLimit - 2);
                 else DrawPill(g, rx + 1, ry + 1, iconLimit - 2, iconLimit - 2, 0x162038, 0xC99B3B);
 
-                SmallImage.drawSmallImage(g, (int)wheelRewards[i], rx + iconLimit / 2, ry + iconLimit / 2, 0, mGraphics.VCENTER | mGraphics.HCENTER);
+                SmallImage.drawSmallImage(g, wheelRewards[i], rx + iconLimit / 2, ry + iconLimit / 2, 0, mGraphics.VCENTER | mGraphics.HCENTER);
             }
 
             // Recent results row
@@ -2695,7 +2695,7 @@ namespace LordeTec
                 int rx = x + 18 + i * 28;
                 int ry = resY + 13;
                 if (imgBgItem != null) DrawImg(g, imgBgItem, rx, ry, 22, 22);
-                SmallImage.drawSmallImage(g, (int)resultsToDraw[i], rx + 11, ry + 11, 0, mGraphics.VCENTER | mGraphics.HCENTER);
+                SmallImage.drawSmallImage(g, resultsToDraw[i], rx + 11, ry + 11, 0, mGraphics.VCENTER | mGraphics.HCENTER);
             }
 
             // Footer spin action buttons (nutquay0.png)
