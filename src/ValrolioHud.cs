@@ -473,8 +473,7 @@ namespace LordeTec
 
             try
             {
-                int scaledX = x;
-                int scaledY = y; // v8.7: Preserve original offsets
+                int drawX = x;
 
                 if (isInGameContext)
                 {
@@ -495,16 +494,16 @@ namespace LordeTec
                     {
                         int minX = btnRight + logicalLogoW / 2;
                         int maxX = iconLeftBound - logicalLogoW / 2;
-                        if (scaledX < minX) scaledX = minX;
-                        if (scaledX > maxX) scaledX = maxX;
+                        if (drawX < minX) drawX = minX;
+                        if (drawX > maxX) drawX = maxX;
                     }
                     else if (iconLeftBound > btnRight)
                     {
-                        scaledX = (btnRight + iconLeftBound) / 2;
+                        drawX = (btnRight + iconLeftBound) / 2;
                     }
                 }
 
-                g.drawImage(logo, scaledX, scaledY, anchor);
+                g.drawImage(logo, drawX, y, anchor);
 
                 return true;
             }
@@ -1160,7 +1159,7 @@ namespace LordeTec
                         // the last reward are still read, to keep the stream in step, but
                         // discarded.
                         int declaredTotalRare = reader.readInt();
-                        int idx = 0;
+                        int attachedOptions = 0;
                         for (int g = 0; g < declaredTotalRare; g++)
                         {
                             int perGroup = reader.readUnsignedByte();
@@ -1172,11 +1171,11 @@ namespace LordeTec
                                 {
                                     allRewards[g].options.Add((optId, optParam));
                                     // Counts attached options for the log line only.
-                                    idx++;
+                                    attachedOptions++;
                                 }
                             }
                         }
-                        Plugin.Logger?.LogInfo($"[LordeTec] HandleMilestoneBoard OK: tabs={milestoneTabs.Count} flat={allRewards.Count} opts={idx}");
+                        Plugin.Logger?.LogInfo($"[LordeTec] HandleMilestoneBoard OK: tabs={milestoneTabs.Count} flat={allRewards.Count} opts={attachedOptions}");
                     }
                     else
                     {
@@ -2511,8 +2510,7 @@ namespace LordeTec
             MilestoneTab tab = milestoneTabs[selectedTabIndex];
             mFont.tahoma_7b_dark.drawString(g, "Điểm hiện tại: " + tab.currentPoint, boxX + 8, boxY + 5, mFont.LEFT);
 
-            int visibleCount = visibleRows;
-            int maxStart = Math.Max(0, tab.entries.Count - visibleCount);
+            int maxStart = Math.Max(0, tab.entries.Count - visibleRows);
             // Keeps the last page full: 5 entries with 3 visible rows allow starts 0..2.
             if (milestoneScroll > maxStart) milestoneScroll = maxStart;
             if (milestoneScroll < 0) milestoneScroll = 0;
@@ -2526,7 +2524,7 @@ namespace LordeTec
             int itemSize = Math.Min(22, rowH - 10);
             int titleW = 82;
 
-            for (int i = 0; i < visibleCount && milestoneScroll + i < tab.entries.Count; i++)
+            for (int i = 0; i < visibleRows && milestoneScroll + i < tab.entries.Count; i++)
             {
                 int idx = milestoneScroll + i;
                 MilestoneEntry entry = tab.entries[idx];
@@ -3388,8 +3386,7 @@ namespace LordeTec
                     // The index is valid here because HandleMilestoneBoard clamps it and Count is
                     // above 0.
                     MilestoneTab currentTab = milestoneTabs[selectedTabIndex];
-                    int visibleCount = visibleRows;
-                    int maxStart = Math.Max(0, currentTab.entries.Count - visibleCount);
+                    int maxStart = Math.Max(0, currentTab.entries.Count - visibleRows);
 
                     int rowInnerX = boxX + 7;
                     int rowInnerW = boxW - 14;
@@ -3397,7 +3394,7 @@ namespace LordeTec
                     int btnH = Math.Min(24, rowH - 10);
                     int itemSize = Math.Min(22, rowH - 10);
 
-                    for (int i = 0; i < visibleCount && milestoneScroll + i < currentTab.entries.Count; i++)
+                    for (int i = 0; i < visibleRows && milestoneScroll + i < currentTab.entries.Count; i++)
                     {
                         int idx = milestoneScroll + i;
                         MilestoneEntry entry = currentTab.entries[idx];
