@@ -2661,7 +2661,7 @@ namespace LordeTec
             // Up to 18 rewards use 6 columns, up to 24 use 8, and more use 10. Cells are 32 px for
             // at most 2 rows, else 28, and shrink to fit w - 24. Thirty rewards give 10x3 at 28
             // px, 280 px wide.
-            int iconCols = rewardCount <= 12 ? 6 : rewardCount <= 18 ? 6 : rewardCount <= 24 ? 8 : 10;
+            int iconCols = rewardCount <= 18 ? 6 : rewardCount <= 24 ? 8 : 10;
             int iconRows = Math.Max(1, (rewardCount + iconCols - 1) / iconCols);
             int iconLimit = iconRows <= 2 ? 32 : 28;
             if (iconCols * iconLimit > w - 24) iconLimit = (w - 24) / iconCols;
@@ -3486,7 +3486,7 @@ namespace LordeTec
                 }
 
                 int rewardCount = Math.Min(wheelRewards.Count, 30);
-                int iconCols = rewardCount <= 12 ? 6 : rewardCount <= 18 ? 6 : rewardCount <= 24 ? 8 : 10;
+                int iconCols = rewardCount <= 18 ? 6 : rewardCount <= 24 ? 8 : 10;
                 int iconRows = Math.Max(1, (rewardCount + iconCols - 1) / iconCols);
                 int iconLimit = iconRows <= 2 ? 32 : 28;
                 if (iconCols * iconLimit > w - 24) iconLimit = (w - 24) / iconCols;
