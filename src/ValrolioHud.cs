@@ -3259,7 +3259,7 @@ namespace LordeTec
                 // The Web and close boxes are enlarged by 2 and 4 px per side.
                 if (Hit(webX - 2, closeY - 2, webW + 4, closeSize + 4))
                 {
-                    Application.OpenURL("http://game-server.example/app/nap-ngoc.php");
+                    Application.OpenURL(SERVER_WEB + "/app/nap-ngoc.php");
                     GameCanvas.clearAllPointerEvent();
                     return true;
                 }
