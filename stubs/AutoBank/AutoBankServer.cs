@@ -3,6 +3,7 @@
 // in the proxy (absolute URL) request form. Being a billing stand-in it answers unpaid: a balance
 // starts at 0 and only Credit, called in-process by a test, changes it.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -194,8 +195,8 @@ namespace AutoBank
             var png = new MemoryStream();
             png.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 });
             var header = new byte[13];
-            WriteBigEndian(header, 0, QrSize);
-            WriteBigEndian(header, 4, QrSize);
+            BinaryPrimitives.WriteInt32BigEndian(header, QrSize);
+            BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), QrSize);
             header[8] = 8; // bit depth; colour type 0 (grey), default compression, filter, no interlace
             WriteChunk(png, "IHDR", header);
             WriteChunk(png, "IDAT", compressed.ToArray());
@@ -207,16 +208,11 @@ namespace AutoBank
         {
             byte[] typed = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
             var number = new byte[4];
-            WriteBigEndian(number, 0, data.Length);
+            BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
             png.Write(number);
             png.Write(typed);
-            WriteBigEndian(number, 0, (int)Crc32(typed));
+            BinaryPrimitives.WriteUInt32BigEndian(number, Crc32(typed));
             png.Write(number);
-        }
-
-        private static void WriteBigEndian(byte[] target, int offset, int value)
-        {
-            for (int i = 0; i < 4; i++) target[offset + i] = (byte)(value >> (24 - 8 * i));
         }
 
         private static uint Crc32(byte[] data)
